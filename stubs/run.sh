@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Makes the stand-ins ready and runs the given command with them: an Xvfb display when there is no
+# DISPLAY, the portal stand-in (stubs/portal.py) behind https_proxy with a certificate that Mono
+# trusts, and stubs/bin (the powershell.exe stand-in) on PATH. Stops what it started.
+# Usage: bash stubs/run.sh COMMAND [ARGS...]
+set -u
+stubs=$(cd "$(dirname "$0")" && pwd)
+port=${PORTAL_PORT:-3128}
+started=()
+stop() { for pid in "${started[@]}"; do kill "$pid" 2>/dev/null; done; }
+trap stop EXIT
+if [ -z "${DISPLAY:-}" ]; then
+    Xvfb :97 -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 & started+=($!)
+    export DISPLAY=:97
+fi
+if [ ! -f "$stubs/cert/cert.pem" ]; then
+    mkdir -p "$stubs/cert"
+    openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj /CN=pos-portal.example \
+        -addext subjectAltName=DNS:pos-portal.example \
+        -keyout "$stubs/cert/key.pem" -out "$stubs/cert/cert.pem" 2>/dev/null || exit 1
+    cert-sync --user "$stubs/cert/cert.pem" >/dev/null || exit 1
+fi
+python3 "$stubs/portal.py" "$port" "$stubs/cert/cert.pem" "$stubs/cert/key.pem" & started+=($!)
+for i in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+export https_proxy=http://127.0.0.1:$port PATH="$stubs/bin:$PATH"
+"$@"
