@@ -154,7 +154,7 @@ namespace AscendPOS.Tests
         }
 
         [Fact]
-        public void BrowserStaysOnThePortal()
+        public void BrowserStaysOnThePortalAndReportsAFailedLoad()
         {
             Browse();
             var web = Get<WebView2>("web");
@@ -163,6 +163,10 @@ namespace AscendPOS.Tests
             Until(() => Status.StartsWith("Sign in"));
             Assert.Equal("https://pos-portal.example/pos", web.Source.AbsoluteUri);
             Assert.False(Get<Label>("problem").Visible);
+            web.CoreWebView2.Navigate("https://pos-portal.example/missing");
+            Until(() => Get<Label>("problem").Visible);
+            Assert.Equal("The POS could not be loaded. Check the internet connection, then select Retry.", Get<Label>("problem").Text);
+            Assert.True(Get<Button>("retry").Visible);
         }
 
         [Fact]
@@ -207,6 +211,17 @@ namespace AscendPOS.Tests
             Click("Sign out", "Sign in · AscendPOS");
             Get<Button>("exit").PerformClick();
             Until(() => window.IsDisposed || !window.Visible);
+        }
+
+        [Fact]
+        public void KioskKeysAreSwallowed()
+        {
+            Start();
+            foreach (var keys in new[] { Keys.F11, Keys.F12, Keys.Control | Keys.L, Keys.Control | Keys.N, Keys.Alt | Keys.F4 })
+                Assert.True((bool)Call("ProcessCmdKey", new Message(), keys), keys.ToString());
+            Assert.False((bool)Call("ProcessCmdKey", new Message(), Keys.A));
+            Application.DoEvents();
+            Assert.True(window.Visible);
         }
 
         [Fact]
