@@ -10,8 +10,10 @@ started=()
 stop() { for pid in "${started[@]}"; do kill "$pid" 2>/dev/null; done; }
 trap stop EXIT
 if [ -z "${DISPLAY:-}" ]; then
-    Xvfb :97 -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 & started+=($!)
-    export DISPLAY=:97
+    display=$(mktemp)
+    Xvfb -displayfd 3 -screen 0 1280x800x24 -nolisten tcp 3>"$display" 2>/dev/null & started+=($!)
+    for i in $(seq 100); do [ -s "$display" ] && break; sleep 0.1; done
+    export DISPLAY=:$(cat "$display"); rm -f "$display"
 fi
 if [ ! -f "$stubs/cert/cert.pem" ]; then
     mkdir -p "$stubs/cert"
