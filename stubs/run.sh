@@ -20,8 +20,9 @@ if [ ! -f "$stubs/cert/cert.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj /CN=pos-portal.example \
         -addext subjectAltName=DNS:pos-portal.example \
         -keyout "$stubs/cert/key.pem" -out "$stubs/cert/cert.pem" 2>/dev/null || exit 1
-    cert-sync --user "$stubs/cert/cert.pem" >/dev/null || exit 1
 fi
+# Every run, since the user's Mono store is synced to this checkout's certificate alone.
+cert-sync --user "$stubs/cert/cert.pem" >/dev/null || exit 1
 python3 "$stubs/portal.py" "$port" "$stubs/cert/cert.pem" "$stubs/cert/key.pem" & started+=($!)
 for i in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
 export https_proxy=http://127.0.0.1:$port PATH="$stubs/bin:$PATH"
