@@ -21,7 +21,8 @@ if [ ! -f "$stubs/cert/cert.pem" ]; then
         -addext subjectAltName=DNS:pos-portal.example \
         -keyout "$stubs/cert/key.pem" -out "$stubs/cert/cert.pem" 2>/dev/null || exit 1
 fi
-# Every run, since the user's Mono store is synced to this checkout's certificate alone.
+# Mono's store keeps one file per subject, so the one of an earlier certificate goes first.
+rm -f "${XDG_CONFIG_HOME:-$HOME/.config}/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$stubs/cert/cert.pem").0"
 cert-sync --user "$stubs/cert/cert.pem" >/dev/null || exit 1
 python3 "$stubs/portal.py" "$port" "$stubs/cert/cert.pem" "$stubs/cert/key.pem" & started+=($!)
 for i in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
