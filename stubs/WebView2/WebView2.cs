@@ -219,7 +219,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 if (!href.Success) continue;
                 string target = new Uri(Source, WebUtility.HtmlDecode(href.Groups[1].Value)).AbsoluteUri;
                 bool newWindow = Regex.IsMatch(link.Groups[1].Value, @"target\s*=\s*[""']?_blank", RegexOptions.IgnoreCase);
-                var label = new LinkLabel { Text = Plain(link.Groups[2].Value), AutoSize = true, Tag = target };
+                var label = new LinkLabel { Text = Plain(link.Groups[2].Value), AutoSize = true };
                 label.LinkClicked += (sender, e) => CoreWebView2.OpenLink(target, newWindow);
                 page.Controls.Add(label);
             }
