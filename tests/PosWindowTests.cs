@@ -228,11 +228,11 @@ namespace AscendPOS.Tests
         public void AppUpdateCheckOffersOnlyANewerValidVersion()
         {
             Browse();
-            Publish("9.9.9");
+            string newer = Publish("9.9.9");
             Call("CheckForAppUpdate", true);
             Assert.Equal("Sign in · AscendPOS · App update 9.9.9 ready", Status);
             Assert.Equal("checkUpdates,installUpdate,minimize,exit", Buttons);
-            File.Delete(Publish("9.9.9"));
+            File.Delete(newer);
             Publish("1.0.0");
             Call("CheckForAppUpdate", true);
             Assert.Equal("Sign in · AscendPOS", Status);
