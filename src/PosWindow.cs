@@ -86,7 +86,10 @@ namespace AscendPOS
             Resize += (b,c)=>{retry.Location=new Point(Math.Max(0,ClientSize.Width-195),Math.Max(0,ClientSize.Height-70));if(WindowState==FormWindowState.Minimized&&role!="admin"&&role!="signed-out"){WindowState=FormWindowState.Maximized;Activate();}};
             // The update check runs after activation whether or not activation succeeded.
             Shown += async (b,c) => { if (await EnsureActivated()) { await StartBrowser(); } else { ShowProblem(activationProblem); } await CheckForAppUpdate(false); };
-            FormClosed += (b,c) => { timer.Stop(); http.Dispose(); web.Dispose(); try { Directory.Delete(profile,true); } catch {} };
+            // The browser process keeps the profile's files open until it exits after dispose, so
+            // it gets up to five seconds to exit before the folder is deleted.
+            FormClosed += (b,c) => { timer.Stop(); http.Dispose(); int browser=web.CoreWebView2==null?0:(int)web.CoreWebView2.BrowserProcessId; web.Dispose();
+                try { if(browser!=0)using(var p=Process.GetProcessById(browser))p.WaitForExit(5000); } catch {} try { Directory.Delete(profile,true); } catch {} };
             // Polls the session every 2.5 seconds and checks for an app update at most once an
             // hour.
             timer.Interval=2500; timer.Tick+=async(b,c)=>{ await PollRole(); if(DateTime.UtcNow-lastUpdateCheck>TimeSpan.FromHours(1)) await CheckForAppUpdate(false); };

@@ -100,6 +100,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public CoreWebView2CookieManager CookieManager { get; } = new CoreWebView2CookieManager();
+        /// <summary>The stand-in runs in this process and starts no browser process, so 0 names none.</summary>
+        public uint BrowserProcessId { get { return 0; } }
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
