@@ -70,29 +70,29 @@ namespace AscendPOS
             if (File.Exists(logoPath)) bar.Controls.Add(new PictureBox { Image=Image.FromFile(logoPath),
                 SizeMode=PictureBoxSizeMode.Zoom, BackColor=Color.White, Width=34, Height=34, Margin=new Padding(0,0,7,0) });
             status.ForeColor=Color.White; status.AutoSize=true; status.Margin=new Padding(3,8,12,0); status.Text="Connecting to AscendPOS…"; bar.Controls.Add(status);
-            AddButton(refresh,"Refresh latest",async(b,c)=>{if(await AuthorizeAdmin()&&MessageBox.Show(this,"Reload the latest POS? Unsaved form entries and cart items will be cleared.","Refresh POS",MessageBoxButtons.YesNo)==DialogResult.Yes){revision=null;web.Reload();}});
-            AddButton(checkUpdates,"Check app update",async(b,c)=>{if(await AuthorizeWindowControl())await CheckForAppUpdate(true);});
-            AddButton(installUpdate,"Install update",async(b,c)=>await InstallAppUpdate());
-            AddButton(minimize,"Minimize",async(b,c)=>await MinimizeIfAllowed());
-            AddButton(exit,"Close app",async(b,c)=>await CloseIfAllowed());
+            AddButton(refresh,"Refresh latest",async(sender,e)=>{if(await AuthorizeAdmin()&&MessageBox.Show(this,"Reload the latest POS? Unsaved form entries and cart items will be cleared.","Refresh POS",MessageBoxButtons.YesNo)==DialogResult.Yes){revision=null;web.Reload();}});
+            AddButton(checkUpdates,"Check app update",async(sender,e)=>{if(await AuthorizeWindowControl())await CheckForAppUpdate(true);});
+            AddButton(installUpdate,"Install update",async(sender,e)=>await InstallAppUpdate());
+            AddButton(minimize,"Minimize",async(sender,e)=>await MinimizeIfAllowed());
+            AddButton(exit,"Close app",async(sender,e)=>await CloseIfAllowed());
             Controls.Add(bar);
             problem.TextAlign=ContentAlignment.MiddleCenter; problem.ForeColor=Color.White; problem.Dock=DockStyle.Fill; problem.Visible=false; problem.Font=new Font("Segoe UI",16);
             Controls.Add(problem);
             retry.Text="Retry / activate";retry.Width=170;retry.Height=40;retry.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;
-            retry.Click += async(b,c)=>{retry.Enabled=false;try{if(await EnsureActivated())await StartBrowser();else ShowProblem(activationProblem);}finally{retry.Enabled=true;}};
+            retry.Click += async(sender,e)=>{retry.Enabled=false;try{if(await EnsureActivated())await StartBrowser();else ShowProblem(activationProblem);}finally{retry.Enabled=true;}};
             retry.Visible=false; Controls.Add(retry);
             // While the role is neither admin nor signed-out, any minimise is undone right away.
             // The retry button is also kept about 195 by 70 pixels from the bottom-right corner.
-            Resize += (b,c)=>{retry.Location=new Point(Math.Max(0,ClientSize.Width-195),Math.Max(0,ClientSize.Height-70));if(WindowState==FormWindowState.Minimized&&role!="admin"&&role!="signed-out"){WindowState=FormWindowState.Maximized;Activate();}};
+            Resize += (sender,e)=>{retry.Location=new Point(Math.Max(0,ClientSize.Width-195),Math.Max(0,ClientSize.Height-70));if(WindowState==FormWindowState.Minimized&&role!="admin"&&role!="signed-out"){WindowState=FormWindowState.Maximized;Activate();}};
             // The update check runs after activation whether or not activation succeeded.
-            Shown += async (b,c) => { if (await EnsureActivated()) { await StartBrowser(); } else { ShowProblem(activationProblem); } await CheckForAppUpdate(false); };
+            Shown += async (sender,e) => { if (await EnsureActivated()) { await StartBrowser(); } else { ShowProblem(activationProblem); } await CheckForAppUpdate(false); };
             // The browser process keeps the profile's files open until it exits after dispose, so
             // it gets up to five seconds to exit before the folder is deleted.
-            FormClosed += (b,c) => { timer.Stop(); http.Dispose(); int browser=web.CoreWebView2==null?0:(int)web.CoreWebView2.BrowserProcessId; web.Dispose();
+            FormClosed += (sender,e) => { timer.Stop(); http.Dispose(); int browser=web.CoreWebView2==null?0:(int)web.CoreWebView2.BrowserProcessId; web.Dispose();
                 try { if(browser!=0)using(var p=Process.GetProcessById(browser))p.WaitForExit(5000); } catch {} try { Directory.Delete(profile,true); } catch {} };
             // Polls the session every 2.5 seconds and checks for an app update at most once an
             // hour.
-            timer.Interval=2500; timer.Tick+=async(b,c)=>{ await PollRole(); if(DateTime.UtcNow-lastUpdateCheck>TimeSpan.FromHours(1)) await CheckForAppUpdate(false); };
+            timer.Interval=2500; timer.Tick+=async(sender,e)=>{ await PollRole(); if(DateTime.UtcNow-lastUpdateCheck>TimeSpan.FromHours(1)) await CheckForAppUpdate(false); };
             SetRole("locked");
         }
 
