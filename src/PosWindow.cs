@@ -286,8 +286,8 @@ namespace AscendPOS
                         if(!e.IsSuccess){ShowProblem("The POS could not be loaded. Check the internet connection, then select Retry.");return;}
                         problem.Visible=retry.Visible=false;revision=null;await PollRole();
                     };
-                    web.CoreWebView2.AddWebResourceRequestedFilter("https://pos-portal.example/api/logout", CoreWebView2WebResourceContext.All);
-                    web.CoreWebView2.AddWebResourceRequestedFilter("https://pos-portal.example/api/login", CoreWebView2WebResourceContext.All);
+                    web.CoreWebView2.AddWebResourceRequestedFilter(Origin+"/api/logout", CoreWebView2WebResourceContext.All);
+                    web.CoreWebView2.AddWebResourceRequestedFilter(Origin+"/api/login", CoreWebView2WebResourceContext.All);
                     // Only the login and logout URLs are filtered, so this handler locks the
                     // controls just as the session is about to change, before the server answers.
                     web.CoreWebView2.WebResourceRequested += (sender,e)=>Revoke();
@@ -356,7 +356,7 @@ namespace AscendPOS
             try{
                 // The tick count in the query string and the no-cache headers keep a cached
                 // manifest from being reused.
-                using(var request=new HttpRequestMessage(HttpMethod.Get,"https://pos-portal.example/downloads/latest.json?t="+DateTime.UtcNow.Ticks)){
+                using(var request=new HttpRequestMessage(HttpMethod.Get,Origin+"/downloads/latest.json?t="+DateTime.UtcNow.Ticks)){
                     request.Headers.CacheControl=new CacheControlHeaderValue{NoCache=true,NoStore=true};
                     using(var response=await http.SendAsync(request)){
                         if(!response.IsSuccessStatusCode)throw new Exception("Update information is unavailable (HTTP "+(int)response.StatusCode+").");
