@@ -315,7 +315,7 @@ namespace AscendPOS
                 ShowProblem("AscendPOS browser startup failed (0x"+ex.HResult.ToString("X8")+"). "+detail+" Select Retry after resolving the issue."); }
         }
         void ShowProblem(string text){problem.Text=text;problem.Visible=retry.Visible=true;problem.BringToFront();retry.BringToFront();bar.BringToFront();}
-        async Task<System.Collections.Generic.Dictionary<string,object>> SessionStatus() {
+        async Task<Dictionary<string,object>> SessionStatus() {
             // Without a started browser on the allowed origin there is no session to ask about,
             // and null makes callers lock the controls.
             if (!started || web.CoreWebView2 == null || !Allowed(web.Source == null ? "" : web.Source.AbsoluteUri)) return null;
@@ -331,7 +331,7 @@ namespace AscendPOS
                     string json = await response.Content.ReadAsStringAsync();
                     // Responses over 4096 characters are treated as no session rather than parsed.
                     if(json.Length>4096)return null;
-                    return new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(json);
+                    return new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(json);
                 }
             }
         }
