@@ -183,13 +183,13 @@ namespace AscendPOS
         /// </summary>
         static string ConnectionProblem(Exception error){
             for(var item=error;item!=null;item=item.InnerException) {
-                var web=item as System.Net.WebException;
-                if(web!=null){
-                    if(web.Status==System.Net.WebExceptionStatus.NameResolutionFailure ||
-                        web.Status==System.Net.WebExceptionStatus.ProxyNameResolutionFailure)
+                var webError=item as System.Net.WebException;
+                if(webError!=null){
+                    if(webError.Status==System.Net.WebExceptionStatus.NameResolutionFailure ||
+                        webError.Status==System.Net.WebExceptionStatus.ProxyNameResolutionFailure)
                         return "DNS could not find pos-portal.example. Check this PC's DNS and proxy settings, then retry.";
-                    if(web.Status==System.Net.WebExceptionStatus.TrustFailure ||
-                        web.Status==System.Net.WebExceptionStatus.SecureChannelFailure)
+                    if(webError.Status==System.Net.WebExceptionStatus.TrustFailure ||
+                        webError.Status==System.Net.WebExceptionStatus.SecureChannelFailure)
                         return "The secure connection to pos-portal.example failed. Check Windows date and time, certificate updates, and any antivirus HTTPS inspection, then retry.";
                 }
             }
